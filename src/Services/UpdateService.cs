@@ -15,6 +15,13 @@ using Microsoft.Win32;
 
 namespace QUADETRA.Services;
 
+public enum UpdateProgressStage
+{
+    Downloading,
+    Installing,
+    Completed
+}
+
 public readonly record struct UpdateProgressInfo(
     UpdateProgressStage Stage,
     int Percentage,
